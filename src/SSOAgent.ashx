@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="SSOAgent.ashx.cs" Class="SSO.SSOAgent" %>

@@ -1,0 +1,15 @@
+#!/bin/bash
+# Builds SSO.dll and starts, in the background, the client site src/ at http://localhost:8080/
+# and the stand-in SSO server stubs/sso-server/ at http://localhost:8081/ (Mono FastCGI behind nginx).
+set -e
+cd "$(dirname "$0")"
+dotnet build src/SSO.csproj -nologo -v q
+for site in src:9080 stubs/sso-server:9081
+do
+    mkdir -p "${site%:*}/bin"
+    cp src/bin/SSO.dll "${site%:*}/bin/" 2>/dev/null || true
+    pgrep -f "tcp:127.0.0.1:${site#*:}" > /dev/null ||
+        setsid fastcgi-mono-server4 "/applications=/:$PWD/${site%:*}" "/socket=tcp:127.0.0.1:${site#*:}" > "/tmp/sso-${site#*:}.log" 2>&1 < /dev/null &
+done
+nginx -p "$PWD/" -c nginx.conf -s reload 2> /dev/null || nginx -p "$PWD/" -c nginx.conf
+timeout 120 bash -c "until (: < /dev/tcp/127.0.0.1/9080 && : < /dev/tcp/127.0.0.1/9081) 2> /dev/null; do sleep 1; done"
