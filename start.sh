@@ -8,8 +8,10 @@ for site in src:9080 stubs/sso-server:9081
 do
     mkdir -p "${site%:*}/bin"
     cp src/bin/SSO.dll "${site%:*}/bin/" 2>/dev/null || true
-    pgrep -f "tcp:127.0.0.1:${site#*:}" > /dev/null ||
+    if ! pgrep -f "tcp:127.0.0.1:${site#*:}" > /dev/null
+    then
         setsid fastcgi-mono-server4 "/applications=/:$PWD/${site%:*}" "/socket=tcp:127.0.0.1:${site#*:}" > "/tmp/sso-${site#*:}.log" 2>&1 < /dev/null &
+    fi
 done
 nginx -p "$PWD/" -c nginx.conf -s reload 2> /dev/null || nginx -p "$PWD/" -c nginx.conf
 timeout 120 bash -c "until (: < /dev/tcp/127.0.0.1/9080 && : < /dev/tcp/127.0.0.1/9081) 2> /dev/null; do sleep 1; done"
