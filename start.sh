@@ -4,10 +4,10 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build src/SSO.csproj -nologo -v q
+mkdir -p stubs/sso-server/bin
+cp -u src/bin/SSO.dll stubs/sso-server/bin/
 for site in src:9080 stubs/sso-server:9081
 do
-    mkdir -p "${site%:*}/bin"
-    cp src/bin/SSO.dll "${site%:*}/bin/" 2>/dev/null || true
     if ! pgrep -f "tcp:127.0.0.1:${site#*:}" > /dev/null
     then
         setsid fastcgi-mono-server4 "/applications=/:$PWD/${site%:*}" "/socket=tcp:127.0.0.1:${site#*:}" > "/tmp/sso-${site#*:}.log" 2>&1 < /dev/null &
