@@ -196,7 +196,7 @@ namespace SSO.Utility
         /// <returns>返回登入Url</returns>
         public static string GenerateSSOLoginUrl()
         {
-            return ConfigurationManager.AppSettings[ "SSOLoginUrl" ] + "?continue=" + Util.ToUrlSafe( System.Web.HttpContext.Current.Request.Url.AbsoluteUri ) + Util.GenerateRequestLogin();
+            return ConfigurationManager.AppSettings[ "SSOLoginUrl" ] + "?continue=" + HttpUtility.UrlEncode( System.Web.HttpContext.Current.Request.Url.AbsoluteUri ) + Util.GenerateRequestLogin();
         }
 
         /// <summary>

@@ -53,7 +53,8 @@ public class Login : IHttpHandler
             return;
         }
         context.Response.Cookies.Add( new HttpCookie( "SSOAuth", Util.GenerateAuthDataCookie( user ) ) );
-        context.Response.Redirect( Util.FromUrlSafe( context.Request[ "continue" ] ) + "?" + Util.GenerateTokenLogin( data[ 0 ] + "#" + data[ 1 ] + "#" + user ).Substring( 1 ) );
+        string page = context.Request[ "continue" ];
+        context.Response.Redirect( page + (page.Contains( "?" ) ? "&" : "?") + Util.GenerateTokenLogin( data[ 0 ] + "#" + data[ 1 ] + "#" + user ).Substring( 1 ) );
     }
 
     public bool IsReusable

@@ -54,6 +54,9 @@ namespace SSO.Tests
 
             Assert.Equal( "http://localhost:8081/Logout.ashx", await Location( Page + "?logout=1" ) );
             Assert.StartsWith( "http://localhost:8081/Login.ashx?", await Location( Page ) );
+
+            string pageWithQuery = Page + "?next=my-page_1&lang=en";
+            Assert.StartsWith( pageWithQuery + "&token=", await Location( await Location( pageWithQuery ) ) );
         }
 
         [Fact]
