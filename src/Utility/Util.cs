@@ -240,9 +240,9 @@ namespace SSO.Utility
             byte[] inputBuffer = Encoding.UTF8.GetBytes( inputString );
             int bufferSize = rsaBufferSize - 42;
             int totalInputBufferSize = inputBuffer.Length;
-            int iterat = totalInputBufferSize / bufferSize;
+            int iterations = totalInputBufferSize / bufferSize;
             StringBuilder sb = new StringBuilder();
-            for (int i = 0; i <= iterat; i++)
+            for (int i = 0; i <= iterations; i++)
             {
                 byte[] tempBytes = new byte[(totalInputBufferSize - bufferSize * i) > bufferSize ? bufferSize : totalInputBufferSize - bufferSize * i];
                 Buffer.BlockCopy( inputBuffer, bufferSize * i, tempBytes, 0, tempBytes.Length );
